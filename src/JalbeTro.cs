@@ -352,9 +352,8 @@ namespace JalbeTro {
 			// won. For example, SMALL starts at 64 and wins at 10.
 			boxcount--;
 
-			// Opening a mine through showMineLocations also lowers boxcount, so this check can run
-			// on the losing path as well.
-			if(boxcount == minecount) {
+			// A mine opened through showMineLocations is a loss, so it never wins the game.
+			if(boxcount == minecount && getBoxType(box.rowPos, box.colPos) != dataBoxType.MINE) {
 				YouWon();
 			}
 
@@ -733,7 +732,7 @@ namespace JalbeTro {
 			imgbox.SetSizeRequest(20,20);
 
 			/// Message for showing mine number
-			Label hLabel = new Label(headerMessage + ", Flagged Mine:");
+			Label hLabel = new Label(headerMessage + ", Flagged Mine:0");
 
 			/// Exit button
 			Button exbtn = new Button("X");
