@@ -124,6 +124,10 @@ namespace JalbeTro.Tests {
 			return Map(g)[p[0], p[1]].data;
 		}
 
+		private static bool Open(JalbeTro g, int[] p) {
+			return Map(g)[p[0], p[1]].isOpen;
+		}
+
 		private static string Header(JalbeTro g) {
 			return ((Label)Field<Fixed>(g, "header").Children[0]).Text;
 		}
@@ -136,7 +140,7 @@ namespace JalbeTro.Tests {
 		/// Left-click every closed box that is not a mine, empty boxes first, but keep
 		private static IEnumerable<int> OpenSafeBoxes(JalbeTro g, int[] keep) {
 			while(true) {
-				int[] p = Cells(g).Where(c => Data(g, c) != 9 && !Map(g)[c[0], c[1]].isOpen && !c.SequenceEqual(keep)).OrderBy(c => Data(g, c)).FirstOrDefault();
+				int[] p = Cells(g).Where(c => Data(g, c) != 9 && !Open(g, c) && !c.SequenceEqual(keep)).OrderBy(c => Data(g, c)).FirstOrDefault();
 				if(p == null)
 					yield break;
 				Click(Box(g, p[0], p[1]), 1);
@@ -183,7 +187,6 @@ namespace JalbeTro.Tests {
 			yield return 500;
 			JalbeTro g = Board();
 			Table table = Field<Table>(g, "mapTable");
-			Func<int[], bool> open = p => Map(g)[p[0], p[1]].isOpen;
 			int[][] numbers = Cells(g).Where(p => Data(g, p) != 9 && Data(g, p) != 0).ToArray();
 
 			// A flagged box ignores a left click.
@@ -192,14 +195,14 @@ namespace JalbeTro.Tests {
 			yield return 400;
 			Click(flagged, 1);
 			yield return 400;
-			Assert.IsFalse(open(numbers[0]));
+			Assert.IsFalse(Open(g, numbers[0]));
 			Assert.AreEqual(mineStatus.FLAGGED, flagged.status);
 
 			// A number box opens alone and shows its number.
 			int[] number = numbers.Last();
 			Click(Box(g, number[0], number[1]), 1);
 			yield return 400;
-			Assert.AreEqual(1, Cells(g).Count(open));
+			Assert.AreEqual(1, Cells(g).Count(p => Open(g, p)));
 			Image img = table.Children.OfType<Image>().Single();
 			Assert.AreEqual(number[1], ((Table.TableChild)table[img]).LeftAttach);
 			Assert.AreEqual(number[0], ((Table.TableChild)table[img]).TopAttach);
@@ -209,11 +212,11 @@ namespace JalbeTro.Tests {
 			int[] empty = Cells(g).First(p => Data(g, p) == 0);
 			Click(Box(g, empty[0], empty[1]), 1);
 			yield return 400;
-			Assert.IsTrue(open(empty));
-			foreach(int[] p in Cells(g).Where(open).Where(p => !p.SequenceEqual(number))) {
+			Assert.IsTrue(Open(g, empty));
+			foreach(int[] p in Cells(g).Where(p => Open(g, p)).Where(p => !p.SequenceEqual(number))) {
 				if(Data(g, p) == 0)
-					Assert.IsTrue(Around(g, p[0], p[1]).All(open));
-				Assert.IsTrue(Around(g, p[0], p[1]).Any(q => open(q) && Data(g, q) == 0));
+					Assert.IsTrue(Around(g, p[0], p[1]).All(q => Open(g, q)));
+				Assert.IsTrue(Around(g, p[0], p[1]).Any(q => Open(g, q) && Data(g, q) == 0));
 			}
 		}
 
@@ -257,7 +260,7 @@ namespace JalbeTro.Tests {
 			Xdotool(held, "mouseup", "1");
 			yield return 400;
 			Assert.AreEqual(mineStatus.FLAGGED, held.status);
-			Assert.IsFalse(Map(g)[0, 1].isOpen);
+			Assert.IsFalse(Open(g, new[] { 0, 1 }));
 
 			// The second of two presses 100 ms apart is dropped.
 			mineBox twice = Box(g, 0, 2);
@@ -288,7 +291,7 @@ namespace JalbeTro.Tests {
 					Assert.Ignore("every safe box has an empty neighbour on this board");
 				foreach(int wait in OpenSafeBoxes(g, keep))
 					yield return wait;
-				Assert.AreEqual(1, Cells(g).Count(p => Data(g, p) != 9 && !Map(g)[p[0], p[1]].isOpen));
+				Assert.AreEqual(1, Cells(g).Count(p => Data(g, p) != 9 && !Open(g, p)));
 			}
 			int[] mine = Cells(g).First(p => Data(g, p) == 9);
 			Click(Box(g, mine[0], mine[1]), 1);
@@ -333,7 +336,7 @@ namespace JalbeTro.Tests {
 			Assert.IsEmpty(Messages());
 			Assert.AreEqual(64, All(MainWindow()).OfType<mineBox>().Count(b => b.status == mineStatus.FREE));
 			Assert.AreEqual(10, Cells(g).Count(p => Data(g, p) == 9));
-			Assert.IsFalse(Cells(g).Any(p => Map(g)[p[0], p[1]].isOpen));
+			Assert.IsFalse(Cells(g).Any(p => Open(g, p)));
 			Assert.AreEqual("Totol Mine:10, Flagged Mine:0", Header(g));
 
 			Click(Find("X"), 1);
