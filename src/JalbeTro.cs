@@ -388,8 +388,9 @@ namespace JalbeTro {
 				for(int l=0; l < 3; l++) {
 					if(j+l < 0 || j+l >= tableColCount) continue;
 
-					// Already opened boxes are skipped, so each empty box is pushed at most once.
-					if(!isOpen(i+k,j+l)) {
+					// Already opened boxes are skipped, so each empty box is pushed at most once;
+					// flagged boxes are skipped too, as a left click on them is.
+					if(!isOpen(i+k,j+l) && getBoxByPos((uint)(i+k), (uint)(j+l)).status != mineStatus.FLAGGED) {
 						type = getBoxType((uint)(i+k), (uint)(j+l));
 						mineBox np = getBoxByPos((uint)(i+k), (uint)(j+l));
 						mineMapData mp = mineMap[i+k, j+l];

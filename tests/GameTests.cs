@@ -208,14 +208,15 @@ namespace JalbeTro.Tests {
 			Assert.AreEqual(number[0], ((Table.TableChild)table[img]).TopAttach);
 			Assert.IsTrue(Shows(img, Data(g, number).ToString()));
 
-			// An empty box opens its whole empty region and the numbers around it, and no more.
+			// An empty box opens its whole empty region and the numbers around it but the flagged
+			// box, and no more.
 			int[] empty = Cells(g).First(p => Data(g, p) == 0);
 			Click(Box(g, empty[0], empty[1]), 1);
 			yield return 400;
 			Assert.IsTrue(Open(g, empty));
 			foreach(int[] p in Cells(g).Where(p => Open(g, p)).Where(p => !p.SequenceEqual(number))) {
 				if(Data(g, p) == 0)
-					Assert.IsTrue(Around(g, p[0], p[1]).All(q => Open(g, q)));
+					Assert.IsTrue(Around(g, p[0], p[1]).All(q => Open(g, q) != q.SequenceEqual(numbers[0])));
 				Assert.IsTrue(Around(g, p[0], p[1]).Any(q => Open(g, q) && Data(g, q) == 0));
 			}
 		}
