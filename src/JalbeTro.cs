@@ -72,10 +72,10 @@ namespace JalbeTro {
 		private string headerMessage;
 
 		/// Main map table
-		private Gtk.Widget mapTable;
+		private Gtk.Table mapTable;
 
 		/// button array 
-		private Gtk.Widget[] btnAry;
+		private mineBox[] btnAry;
 
 		/// Timer id for long press
 		private uint gameTimerID;
@@ -189,25 +189,25 @@ namespace JalbeTro {
 		/// Create a table component
 		/// \param	row	table row size
 		/// \param	col	table column size
-		/// \return	widget(table)
-		private Gtk.Widget CreateTable(uint row, uint col) {
+		/// \return	table
+		private Gtk.Table CreateTable(uint row, uint col) {
 			Table t = new Table(row, col, true);
 			t.BorderWidth = 0;
 
-			btnAry = new Gtk.Widget[row*col];
+			btnAry = new mineBox[row*col];
 
 			for (uint l=0 ; l < row*col ; l++) {
 				btnAry[l] = new mineBox();
-				((mineBox)btnAry[l]).status = mineStatus.FREE;
+				btnAry[l].status = mineStatus.FREE;
 
-				((mineBox)btnAry[l]).ButtonPressEvent += new ButtonPressEventHandler(btn_pressed);
-				((mineBox)btnAry[l]).ButtonReleaseEvent += new ButtonReleaseEventHandler(btn_released);
+				btnAry[l].ButtonPressEvent += new ButtonPressEventHandler(btn_pressed);
+				btnAry[l].ButtonReleaseEvent += new ButtonReleaseEventHandler(btn_released);
 			}
 
 			for (uint i=0; i < row; i++) {
 				for (uint j=0; j < col ; j++) {
-					((mineBox)btnAry[i*col + j]).rowPos = i;
-					((mineBox)btnAry[i*col + j]).colPos = j;
+					btnAry[i*col + j].rowPos = i;
+					btnAry[i*col + j].colPos = j;
 					t.Attach(btnAry[i*col + j], j, j + 1, i, i + 1);
 				}
 			}
@@ -336,7 +336,7 @@ namespace JalbeTro {
 		/// \param	rownum	row num of the box
 		/// \param	colnum	col num of the box
 		private mineBox getBoxByPos(uint rownum, uint colnum) {
-			return (mineBox)(btnAry[rownum*tableColCount + colnum]);
+			return btnAry[rownum*tableColCount + colnum];
 		}
 
 		/// Open the certain box, call hideall to hide the box
@@ -509,7 +509,7 @@ namespace JalbeTro {
 					break;
 			}
 
-			((Table)mapTable).Attach(tmp, colnum, colnum+1, rownum, rownum+1);
+			mapTable.Attach(tmp, colnum, colnum+1, rownum, rownum+1);
 			win.ShowAll();
 		}
 

@@ -107,7 +107,7 @@ namespace JalbeTro.Tests {
 		}
 
 		private static mineBox Box(JalbeTro g, int row, int col) {
-			return (mineBox)Field<Widget[]>(g, "btnAry")[row * Map(g).GetLength(1) + col];
+			return Field<mineBox[]>(g, "btnAry")[row * Map(g).GetLength(1) + col];
 		}
 
 		private static IEnumerable<int[]> Cells(JalbeTro g) {
