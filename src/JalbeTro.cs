@@ -393,12 +393,11 @@ namespace JalbeTro {
 					if(!isOpen(i+k,j+l) && getBoxByPos((uint)(i+k), (uint)(j+l)).status != mineStatus.FLAGGED) {
 						type = getBoxType((uint)(i+k), (uint)(j+l));
 						mineBox np = getBoxByPos((uint)(i+k), (uint)(j+l));
-						mineMapData mp = mineMap[i+k, j+l];
 
 						switch(type) {
 							case dataBoxType.NUM:
 								openBox(ref np);
-								showNumber(mp.data,(uint)(i+k), (uint)(j+l));
+								showNumber(mineMap[i+k, j+l].data,(uint)(i+k), (uint)(j+l));
 								break;
 							case dataBoxType.EMPTY:
 								openBox(ref np);
@@ -533,13 +532,9 @@ namespace JalbeTro {
 		/// Gobally show all the mines if the box is hit
 		///	\param	box	Box to be shown
 		private void showMineLocations(ref mineBox box) {
-			uint rn, cn;
-			rn = box.rowPos;
-			cn = box.colPos;
-			
 			openBox(ref box);
 			// 11 selects the mine image in loadPicture.
-			showNumber(11, rn, cn);
+			showNumber(11, box.rowPos, box.colPos);
 		}
 
 		/// If you're not a mine, then you won
@@ -591,8 +586,7 @@ namespace JalbeTro {
 					break;
 				case dataBoxType.NUM : /// Clicked and show the number
 					openBox(ref box);
-					mineMapData mp = mineMap[box.rowPos, box.colPos];
-					showNumber(mp.data, box.rowPos, box.colPos);
+					showNumber(mineMap[box.rowPos, box.colPos].data, box.rowPos, box.colPos);
 					break;
 				case dataBoxType.EMPTY : /// Clicked and show empty beside its
 					openBox(ref box);
