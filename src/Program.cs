@@ -5,7 +5,7 @@ namespace JalbeTro {
 		static void Main(string[] args) {
 			// The gameMenu constructor runs the GTK main loop, so Main returns only when the game
 			// quits.
-			gameMenu game = new gameMenu();
+			new gameMenu();
 		}
 	}
 }
