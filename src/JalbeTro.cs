@@ -388,11 +388,12 @@ namespace JalbeTro {
 				for(int l=0; l < 3; l++) {
 					if(j+l < 0 || j+l >= tableColCount) continue;
 
+					mineBox np = getBoxByPos((uint)(i+k), (uint)(j+l));
+
 					// Already opened boxes are skipped, so each empty box is pushed at most once;
 					// flagged boxes are skipped too, as a left click on them is.
-					if(!isOpen(i+k,j+l) && getBoxByPos((uint)(i+k), (uint)(j+l)).status != mineStatus.FLAGGED) {
+					if(!isOpen(i+k,j+l) && np.status != mineStatus.FLAGGED) {
 						type = getBoxType((uint)(i+k), (uint)(j+l));
-						mineBox np = getBoxByPos((uint)(i+k), (uint)(j+l));
 
 						switch(type) {
 							case dataBoxType.NUM:
